@@ -94,6 +94,8 @@ namespace PortablePersonality.Service
 
                 case PpCommand.SEND_INITSESSION_ACK:
                 case PpCommand.SEND_METADATA:
+                case PpCommand.SEND_END_SESSION:
+                case PpCommand.SEND_DONE:
                     break;
 
                 case PpCommand.INVALID:

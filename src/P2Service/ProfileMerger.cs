@@ -836,11 +836,11 @@ namespace PortablePersonality.Service
                     {
                         if (numeric)
                         {
-                            leftOp.FirstChild.Value = rightDouble > leftDouble ? String.Format("{0}", rightDouble - leftDouble) : "0";
+                            leftOp.FirstChild.Value = leftDouble > rightDouble ? String.Format("{0}", leftDouble - rightDouble) : "0";
                         }
                         else
                         {
-                            leftOp.FirstChild.Value = rightNum > leftNum ? String.Format("{0}", rightNum - leftNum) : "0";
+                            leftOp.FirstChild.Value = leftNum > rightNum ? String.Format("{0}", leftNum - rightNum) : "0";
                         }
                     }
                     else if (mergeMode == PpMergeMode.INTERSECT_KEY)
@@ -1285,7 +1285,7 @@ namespace PortablePersonality.Service
                     content = "";
                     if (null != dirtyChild.FirstChild && null != dirtyChild.FirstChild.Value)
                         content = dirtyChild.FirstChild.Value;
-                    sources = XmlTools.SplitValues(dirtyNode.Attributes["src"].Value, PpProtocolCodec.SeperatorForList);
+                    sources = XmlTools.SplitValues(dirtyChild.Attributes["src"].Value, PpProtocolCodec.SeperatorForList);
                     foreach (String curSource in sources)
                     {
                         cleanNode = dirtyNode.OwnerDocument.CreateElement(id);

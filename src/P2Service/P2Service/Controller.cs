@@ -644,6 +644,9 @@ namespace PortablePersonality.Service
                         case PpCommand.CANCEL_PROFILING_SESSION:
                         case PpCommand.SUCCEED_PROFILING_SESSION:
                         case PpCommand.FAIL_PROFILING_SESSION:
+                        case PpCommand.SEND_LIST:
+                        case PpCommand.SEND_ITEM:
+                        case PpCommand.SEND_INFO:
                             if (!clientFrom.ProcessProfilingSessionCommand(clientFrom, cmd))
                                 throw new Exception("Cannot process " + PpConverter.PpCommand2String(cmd.CommandType) + " command. Reason unknown");
                             break;

@@ -93,7 +93,11 @@ namespace PortablePersonality.Service
              *  - wrapping
              *  - no auto clear
              */
-            m_eventLog.ModifyOverflowPolicy ( OverflowAction.OverwriteAsNeeded, 0 );
+            try
+            {
+                m_eventLog.ModifyOverflowPolicy ( OverflowAction.OverwriteAsNeeded, 0 );
+            }
+            catch ( NotSupportedException ) { } // Mono's EventLog
             m_ambiNetDllsDir = Environment.CurrentDirectory;
             string strProfilesDir = m_ambiNetDllsDir + "\\profiles";
             if ( !Directory.Exists ( strProfilesDir ) )
