@@ -927,7 +927,7 @@ namespace PortablePersonality.Service
                                         dictSourcesResult.Add(contributer.Value, contributer.Key);
                                     }
                                     AddNodes(listNode.ChildNodes[i], ref result, ref dictSourcesResult, ref errorMsg);
-                                    listNode.ReplaceChild(result, listNode.ChildNodes[i]); // replace with merged node
+                                    listNode.ReplaceChild(result, listNode.ChildNodes[posOfDuplicate]); // replace with merged node
                                 }
                                 else
                                 {
@@ -1016,7 +1016,7 @@ namespace PortablePersonality.Service
                                         dictSourcesResult.Add(contributer.Value, contributer.Key);
                                     }
                                     AddNodes(itemNode.ChildNodes[i], ref result, ref dictSourcesResult, ref errorMsg);
-                                    itemNode.ReplaceChild(result, itemNode.ChildNodes[i]); // replace with merged node
+                                    itemNode.ReplaceChild(result, itemNode.ChildNodes[itemPos]); // replace with merged node
                                 }
                                 else
                                 {
