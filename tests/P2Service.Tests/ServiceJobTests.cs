@@ -110,12 +110,12 @@ namespace P2Service.Tests
         {
             using (AppClient app = new AppClient(m_fixture.Port))
             {
-                app.Send(PpCommand.REQ_PROFILE, w => CommandEncoderWrite(w, new DirtyProfileInfo("loadeduser1", new ProfileSource[0])));
+                app.Send(PpCommand.REQ_PROFILE, w => WriteProfileRequest(w, new DirtyProfileInfo("loadeduser1", new ProfileSource[0])));
                 IMemoryProfile whole = (IMemoryProfile)app.ReceiveCommand(PpCommand.SEND_PROFILE).Args[0];
                 Assert.Equal("3", Count(whole.Xml, "color"));
                 Assert.Equal("5", Count(whole.Xml, "size"));
 
-                app.Send(PpCommand.REQ_PROFILE, w => CommandEncoderWrite(w, new DirtyProfileInfo("loadeduser1", new[] { new ProfileSource(ServiceFixture.LoadedSource2, 4) }),
+                app.Send(PpCommand.REQ_PROFILE, w => WriteProfileRequest(w, new DirtyProfileInfo("loadeduser1", new[] { new ProfileSource(ServiceFixture.LoadedSource2, 4) }),
                     new DirtyProfileInfo("nobodyuser1", new ProfileSource[0])));
                 IMemoryProfile part = (IMemoryProfile)app.ReceiveCommand(PpCommand.SEND_PROFILE).Args[0];
                 Assert.Equal("", Count(part.Xml, "color"));
@@ -129,7 +129,7 @@ namespace P2Service.Tests
         }
 
         /// <summary>Writes REQ_PROFILE's payload as the service's encoder does.</summary>
-        private static void CommandEncoderWrite(BinaryWriter writer, params IDirtyProfileInfo[] infos)
+        private static void WriteProfileRequest(BinaryWriter writer, params IDirtyProfileInfo[] infos)
         {
             Stream stream = null;
             CommandEncoder.Enc_REQ_PROFILE(ref stream, infos);
@@ -196,7 +196,7 @@ namespace P2Service.Tests
                 Assert.Contains("<value src=\"1\">3</value>", PpProtocolCodec.ReadString(updated));
 
                 // the peer asks for the profile, then hands over: the service asks back and finishes the synchronisation
-                peer.Send(PpCommand.REQ_PROFILE, w => CommandEncoderWrite(w, new DirtyProfileInfo("eventuser01", new ProfileSource[0])));
+                peer.Send(PpCommand.REQ_PROFILE, w => WriteProfileRequest(w, new DirtyProfileInfo("eventuser01", new ProfileSource[0])));
                 peer.Receive(PpCommand.SEND_PROFILE);
                 BinaryReader distributed = Reader(listener.Receive(PpCommand.SEND_EVENT_PROFILE_DISTRIBUTED));
                 CommandDecoder.ReadClientInfo(distributed);
@@ -312,12 +312,12 @@ namespace P2Service.Tests
         private static string[] CleanProfiles(AppClient app)
         {
             app.Send(PpCommand.REQ_CLEAN_PROFILE, w => PpProtocolCodec.WriteStrings(w, new string[0]));
-            app.ProfileInfos();
+            app.ProfileInfos(); // the answers to REQ_CLEAN_PROFILE came before it
             string[] accounts = new string[0];
             try
             {
                 while (true)
-                    accounts = accounts.Concat(new[] { (string)app.ReceiveCommand(PpCommand.SEND_CLEAN_PROFILE).Args[1] }).ToArray();
+                    accounts = accounts.Concat(new[] { (string)new Command(PpCommand.SEND_CLEAN_PROFILE, app.Receive(PpCommand.SEND_CLEAN_PROFILE, 0)).Args[1] }).ToArray();
             }
             catch (Xunit.Sdk.XunitException) { }
             return accounts;
