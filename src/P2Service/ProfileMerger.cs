@@ -303,7 +303,8 @@ namespace PortablePersonality.Service
                     {
                         case PpXmlProcessingMode.MERGE:
                         case PpXmlProcessingMode.SUBTRACT:
-                            rightOpAndResult.AppendChild(rightOpAndResult.OwnerDocument.ImportNode(curLeftOpNode, true));
+                            XmlNode appendedNode = rightOpAndResult.AppendChild(rightOpAndResult.OwnerDocument.ImportNode(curLeftOpNode, true));
+                            MapAppendedNodeSources(appendedNode, leftOpSources, ref rightOpAndResultSources);
                             break;
                         case PpXmlProcessingMode.MERGE_DUPLICATE_KEYS:
                             // here the nodes have been merged/deleted in the above inner for-loop
@@ -399,7 +400,8 @@ namespace PortablePersonality.Service
                     {
                         case PpXmlProcessingMode.MERGE:
                         case PpXmlProcessingMode.SUBTRACT:
-                            rightOpAndResult.AppendChild(rightOpAndResult.OwnerDocument.ImportNode(curLeftOpNode, true));
+                            XmlNode appendedNode = rightOpAndResult.AppendChild(rightOpAndResult.OwnerDocument.ImportNode(curLeftOpNode, true));
+                            MapAppendedNodeSources(appendedNode, leftOpSources, ref rightOpAndResultSources);
                             break;
                         case PpXmlProcessingMode.MERGE_DUPLICATE_KEYS:
                             // here the nodes have been merged/deleted in the above inner for-loop
@@ -473,7 +475,6 @@ namespace PortablePersonality.Service
             }
             Stack<XmlNode> cloneQueue = new Stack<XmlNode>();
             List<ProfileSource> addedSources = new List<ProfileSource>();
-            string[] leftOpMaps = null, rightOpMaps = null;
             try
             {
                 // fix sources so they don't intersect
@@ -482,41 +483,7 @@ namespace PortablePersonality.Service
                     XmlNode clone = curPeerValueNode;
                     cloneQueue.Push(clone);
 
-                    leftOpMaps = curPeerValueNode.Attributes["src"].Value.Split(PpProtocolCodec.SeperatorForList.ToCharArray());
-                    rightOpMaps = new string[leftOpMaps.Length];
-
-                    for (int count = 0; count < leftOpMaps.Length; count++)
-                    {
-                        ProfileSource leftOpSource = leftOpSources[leftOpMaps[count]];
-                        ProfileSource[] keys = new ProfileSource[rightOpAndResultSources.Count];
-                        rightOpAndResultSources.Keys.CopyTo(keys, 0);
-                        int indexOfCompareSource;
-                        string newKey;
-
-                        if (-1 == (indexOfCompareSource = Tools.IndexOf(keys, leftOpSource.Guid)))
-                        {
-                            int[] curKeys = new int[rightOpAndResultSources.Count];
-                            int i = 0;
-                            foreach (string curKey in rightOpAndResultSources.Values)
-                            {
-                                curKeys[i++] = int.Parse(curKey);
-                            }
-                            Array.Sort(curKeys);
-                            int keyNumber;
-                            for (keyNumber = 1; -1 != Array.IndexOf(curKeys, keyNumber); keyNumber++);
-                            newKey = keyNumber.ToString();
-
-                            rightOpAndResultSources[leftOpSource] = newKey;
-                            addedSources.Add(leftOpSource);
-                        }
-                        else
-                        {
-                            newKey = rightOpAndResultSources[keys[indexOfCompareSource]];
-                        }
-                        rightOpMaps[count] = newKey;
-                    }
-                    Array.Sort(rightOpMaps);
-                    clone.Attributes["src"].Value = String.Join(PpProtocolCodec.SeperatorForList, rightOpMaps);
+                    MapSourceKeys(clone, leftOpSources, ref rightOpAndResultSources, addedSources);
 
                     // merge or subtract "same info" nodes
                     for (int cloneCount = 0; cloneCount < rightOpAndResult.ChildNodes.Count; cloneCount++)
@@ -553,14 +520,7 @@ namespace PortablePersonality.Service
                 }
 
                 // add missing sources ("update sources" mode)
-                foreach (ProfileSource addedSource in addedSources)
-                {
-                    XmlElement sourceElement = rightOpAndResult.OwnerDocument.CreateElement("src");
-                    sourceElement.SetAttribute("key", rightOpAndResult.OwnerDocument.NamespaceURI, rightOpAndResultSources[addedSource]);
-                    sourceElement.SetAttribute("ver", rightOpAndResult.OwnerDocument.NamespaceURI, addedSource.Version.ToString());
-                    sourceElement.AppendChild(rightOpAndResult.OwnerDocument.CreateTextNode(addedSource.Guid.ToString()));
-                    rightOpAndResult.OwnerDocument.DocumentElement.ChildNodes[0].AppendChild(sourceElement);
-                }
+                AddSourceNodes(rightOpAndResult.OwnerDocument, addedSources, ref rightOpAndResultSources);
                 rightOpAndResult = tmp;
             }
             catch (Exception)
@@ -571,6 +531,71 @@ namespace PortablePersonality.Service
                 }
             }
             return true;
+        }
+
+        /// <summary>
+        /// Maps the src keys of a left operand's value node to the keys of the same sources in the result. A source that the result
+        /// lacks gets a new key and is added to addedSources.
+        /// </summary>
+        private static void MapSourceKeys(XmlNode valueNode, Dictionary<string, ProfileSource> leftOpSources, ref Dictionary<ProfileSource, string> rightOpAndResultSources, List<ProfileSource> addedSources)
+        {
+            string[] leftOpMaps = valueNode.Attributes["src"].Value.Split(PpProtocolCodec.SeperatorForList.ToCharArray());
+            string[] rightOpMaps = new string[leftOpMaps.Length];
+
+            for (int count = 0; count < leftOpMaps.Length; count++)
+            {
+                ProfileSource leftOpSource = leftOpSources[leftOpMaps[count]];
+                ProfileSource[] keys = new ProfileSource[rightOpAndResultSources.Count];
+                rightOpAndResultSources.Keys.CopyTo(keys, 0);
+                int indexOfCompareSource;
+                string newKey;
+
+                if (-1 == (indexOfCompareSource = Tools.IndexOf(keys, leftOpSource.Guid)))
+                {
+                    int[] curKeys = new int[rightOpAndResultSources.Count];
+                    int i = 0;
+                    foreach (string curKey in rightOpAndResultSources.Values)
+                    {
+                        curKeys[i++] = int.Parse(curKey);
+                    }
+                    Array.Sort(curKeys);
+                    int keyNumber;
+                    for (keyNumber = 1; -1 != Array.IndexOf(curKeys, keyNumber); keyNumber++);
+                    newKey = keyNumber.ToString();
+
+                    rightOpAndResultSources[leftOpSource] = newKey;
+                    addedSources.Add(leftOpSource);
+                }
+                else
+                {
+                    newKey = rightOpAndResultSources[keys[indexOfCompareSource]];
+                }
+                rightOpMaps[count] = newKey;
+            }
+            Array.Sort(rightOpMaps);
+            valueNode.Attributes["src"].Value = String.Join(PpProtocolCodec.SeperatorForList, rightOpMaps);
+        }
+
+        /// <summary>Adds the sources that the mapping added to the result's sources node ("update sources" mode).</summary>
+        private static void AddSourceNodes(XmlDocument resultDoc, List<ProfileSource> addedSources, ref Dictionary<ProfileSource, string> rightOpAndResultSources)
+        {
+            foreach (ProfileSource addedSource in addedSources)
+            {
+                XmlElement sourceElement = resultDoc.CreateElement("src");
+                sourceElement.SetAttribute("key", resultDoc.NamespaceURI, rightOpAndResultSources[addedSource]);
+                sourceElement.SetAttribute("ver", resultDoc.NamespaceURI, addedSource.Version.ToString());
+                sourceElement.AppendChild(resultDoc.CreateTextNode(addedSource.Guid.ToString()));
+                resultDoc.DocumentElement.ChildNodes[0].AppendChild(sourceElement);
+            }
+        }
+
+        /// <summary>Maps the src keys of the value nodes of a left operand's node that was appended to the result, as merged infos are mapped.</summary>
+        private static void MapAppendedNodeSources(XmlNode appendedNode, Dictionary<string, ProfileSource> leftOpSources, ref Dictionary<ProfileSource, string> rightOpAndResultSources)
+        {
+            List<ProfileSource> addedSources = new List<ProfileSource>();
+            foreach (XmlNode valueNode in appendedNode.SelectNodes("descendant::value"))
+                MapSourceKeys(valueNode, leftOpSources, ref rightOpAndResultSources, addedSources);
+            AddSourceNodes(appendedNode.OwnerDocument, addedSources, ref rightOpAndResultSources);
         }
 
         /// <summary>
@@ -1202,6 +1227,15 @@ namespace PortablePersonality.Service
                 XmlNode cleanListChild = null;
                 foreach (XmlNode dirtyChild in dirtyNode.ChildNodes)
                 {
+                    if (0 == String.Compare(dirtyChild.Name, "info", true))
+                    {
+                        // an info directly under a list is cleaned as the infos of an item
+                        XmlNode[] cleanInfoNodes = null;
+                        if (CreateCleanInfoNode(dirtyChild, out cleanInfoNodes))
+                            foreach (XmlNode cleanInfoNode in cleanInfoNodes)
+                                cleanNode.AppendChild(cleanInfoNode);
+                        continue;
+                    }
                     if (!CreateCleanProfileRecursive(dirtyChild, ref cleanListChild))
                         return false;
                     cleanNode.AppendChild(cleanListChild);

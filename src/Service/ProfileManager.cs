@@ -303,6 +303,7 @@ namespace PortablePersonality.Service
                     }
 
                     else if (profilingMode == PpProfilingMode.Append) {
+                        XmlDocument sessionProfileXml = (XmlDocument)sessionProfile.Xml.Clone(); // AddProfiles may change its left operand
                         oldProviderProfileXml.Load(localProviderProfileInfo.FileInfo.FullName);
                         if (!ProfileMerger.AddProfiles(sessionProfile.Xml, ref oldProviderProfileXml, ref errorMsg))
                             throw new XmlException("Updating provider's old profile " + localProviderProfileInfo.FileInfo.Name + " by adding the session profile " + sessionProfile.ToString() + " failed.");
@@ -326,8 +327,9 @@ namespace PortablePersonality.Service
                         localProviderProfileInfo.FileInfo.Refresh();
                         localProviderProfileInfo.LastUpdateByService = localProviderProfileInfo.FileInfo.LastWriteTime;
 
-                        updatedSessionProfile = new MemoryProviderProfile(sessionProfile.AccountName, oldProviderProfileXml, sessionProfile.Provider);
-                        oldProfile = updatedSessionProfile;
+                        oldProfile = new MemoryProviderProfile(sessionProfile.AccountName, oldProviderProfileXml, sessionProfile.Provider);
+                        appDataNode.FirstChild.Value = Config.Instance.ServiceGuid.ToString(); // already saved; an account profile created from it names this service as its source
+                        updatedSessionProfile = new MemoryProviderProfile(sessionProfile.AccountName, sessionProfileXml, sessionProfile.Provider);
                     }
 
                 } else {
@@ -400,6 +402,7 @@ namespace PortablePersonality.Service
                             break;
                         }
                     }
+                    accountProfile.Sources = XmlTools.RetrieveProfileSources(accountProfile.Xml);
 
                     if (localAccountProfileInfo != null) {
                         Tools.SaveXml(accountProfile.Xml, localAccountProfileInfo.FileInfo.FullName, true);

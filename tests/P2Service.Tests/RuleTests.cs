@@ -58,6 +58,19 @@ namespace P2Service.Tests
         }
 
         [Fact]
+        public void AddProfiles_GivesAnItemOnlyTheLeftHasTheResultsKeysOfItsSources()
+        {
+            Guid s3 = Guid.NewGuid();
+            XmlDocument result = Doc(ServiceFixture.ProfileXml(new[] { S1, S2 }, 1, "color", "3", "size", "4"));
+            List<string> errors = new List<string>();
+            Assert.True(ProfileMerger.AddProfiles(Doc(ServiceFixture.ProfileXml(new[] { S2, s3 }, 5, "pop", "5", "rap", "6")), ref result, ref errors));
+
+            Assert.Equal("5@2", Values(result, "pop"));
+            Assert.Equal("rap@3", Values(result, "rap", "name"));
+            Assert.Equal(new[] { "1:" + S1 + "@1", "2:" + S2 + "@1", "3:" + s3 + "@5" }, result.SelectNodes("/root/sources/src").Cast<XmlNode>().Select(n => n.Attributes["key"].Value + ":" + n.InnerText + "@" + n.Attributes["ver"].Value));
+        }
+
+        [Fact]
         public void SubtractProfiles_LeavesTheChange_AddKeyBothWays_PlusKeyOnlyUpwards()
         {
             string xml = "<?xml version=\"1.0\"?><root><sources><src key=\"1\" ver=\"1\">" + S1 + "</src></sources><list id=\"profile\"><list id=\"prefs\" mergekeys=\"name\"><item id=\"color\">"
@@ -112,7 +125,7 @@ namespace P2Service.Tests
         {
             string info = "<info id=\"{0}\" mergemode=\"{1}\"><value src=\"1\">{2}</value><value src=\"2\">{3}</value></info>";
             XmlDocument dirty = Doc("<?xml version=\"1.0\"?><root><sources><src key=\"1\" ver=\"1\">" + S1 + "</src><src key=\"2\" ver=\"1\">" + S2 + "</src></sources>"
-                + "<list id=\"profile\"><list id=\"prefs\"><item id=\"all\">"
+                + "<list id=\"profile\"><list id=\"prefs\"><info id=\"volume\" mergemode=\"1\"><value src=\"1\">7</value></info><item id=\"all\">"
                 + string.Format(info, "key", (int)PpMergeMode.MERGE_KEY, "k", "k").Replace("<value src=\"2\">k</value>", "")
                 + string.Format(info, "union", (int)PpMergeMode.UNION, "a", "b").Replace("src=\"1\"", "src=\"1;2\"")
                 + string.Format(info, "product", (int)PpMergeMode.MULTIPLY_KEY, "2", "1.5")
@@ -120,7 +133,9 @@ namespace P2Service.Tests
                 + string.Format(info, "or", (int)PpMergeMode.OR_KEY, "true", "false")
                 + string.Format(info, "xor", (int)PpMergeMode.XOR_KEY, "true", "true")
                 + "</item></list></list></root>");
-            XmlNode all = Clean(dirty).SelectSingleNode("/pp/prefs/all");
+            XmlDocument cleanDoc = Clean(dirty);
+            Assert.Equal("7", cleanDoc.SelectSingleNode("/pp/prefs/volume").InnerText);
+            XmlNode all = cleanDoc.SelectSingleNode("/pp/prefs/all");
             Func<string, string> clean = id => string.Join(";", all.SelectNodes(id).Cast<XmlNode>().Select(n => n.InnerText).OrderBy(v => v));
             Assert.Equal("k", clean("key"));
             Assert.Equal("a;a;b", clean("union"));

@@ -87,7 +87,9 @@ namespace P2Service.Tests
                 XmlDocument append = LoadXml(providerFile);
                 Assert.Equal("5", Count(append, "color"));
                 Assert.Equal("7", Count(append, "size"));
-                Assert.Equal("7", Count(LoadXml(m_fixture.ProfilePath("sessionuser1.xml")), "size"));
+                XmlDocument account = LoadXml(m_fixture.ProfilePath("sessionuser1.xml"));
+                Assert.Equal("7", Count(account, "size"));
+                Assert.Equal("5", Count(account, "color"));
             }
         }
 
@@ -96,11 +98,14 @@ namespace P2Service.Tests
         {
             using (AppClient app = new AppClient(m_fixture.Port))
             {
-                app.Session("infouser01", Guid.NewGuid(), PpProfilingMode.Normal, "color", "3");
-                ProfileSource source = app.ProfileInfos("infouser01", "nobodyuser1").Single().Sources.Single();
-                XmlNode src = LoadXml(m_fixture.ProfilePath("infouser01.xml")).SelectSingleNode("/root/sources/src");
-                Assert.Equal(Config.Instance.ServiceGuid, source.Guid);
-                Assert.Equal(src.Attributes["ver"].Value, source.Version.ToString());
+                foreach (string item in new[] { "color", "size" })
+                {
+                    app.Session("infouser01", Guid.NewGuid(), PpProfilingMode.Normal, item, "3");
+                    ProfileSource source = app.ProfileInfos("infouser01", "nobodyuser1").Single().Sources.Single();
+                    XmlNode src = LoadXml(m_fixture.ProfilePath("infouser01.xml")).SelectSingleNode("/root/sources/src");
+                    Assert.Equal(Config.Instance.ServiceGuid, source.Guid);
+                    Assert.Equal(src.Attributes["ver"].Value, source.Version.ToString());
+                }
                 Assert.Contains(app.ProfileInfos(), info => info.AccountName == "infouser01");
             }
         }
@@ -158,10 +163,10 @@ namespace P2Service.Tests
                 start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(other, "eventlog");
                 start.EnvironmentVariables["AMBINET_LISTEN"] = "127.0.0.1:" + ServiceFixture.FreePort();
                 start.EnvironmentVariables["AMBINET_PEERS"] = "127.0.0.1:" + m_fixture.Port;
+                string otherFile = Path.Combine(other, "profiles", "syncuser01.xml");
                 Process.Start(start).WaitForExit();
                 try
                 {
-                    string otherFile = Path.Combine(other, "profiles", "syncuser01.xml");
                     string merged = WaitFor(() => File.ReadAllText(otherFile), text => text.Contains(Config.Instance.ServiceGuid.ToString()));
                     XmlDocument onOther = new XmlDocument();
                     onOther.LoadXml(merged);
@@ -173,9 +178,29 @@ namespace P2Service.Tests
                 }
                 finally
                 {
-                    Process.Start("kill", File.ReadAllText(Path.Combine(other, "lock")).Trim()).WaitForExit();
+                    StopOther(other);
+                }
+
+                // changed here after the first synchronisation: the other service takes the change at the next one
+                app.Session("syncuser01", Guid.NewGuid(), PpProfilingMode.Normal, "shape", "6");
+                Process.Start(start).WaitForExit();
+                try
+                {
+                    Assert.Equal("6", Count(WaitFor(() => LoadXml(otherFile), doc => Count(doc, "shape") != ""), "shape"));
+                }
+                finally
+                {
+                    StopOther(other);
                 }
             }
+        }
+
+        /// <summary>Stops the other service as users stop one, and waits until it has ended.</summary>
+        private static void StopOther(string other)
+        {
+            string pid = File.ReadAllText(Path.Combine(other, "lock")).Trim();
+            Process.Start("kill", pid).WaitForExit();
+            WaitFor(() => Directory.Exists("/proc/" + pid), running => !running);
         }
 
         [Fact]
@@ -209,7 +234,7 @@ namespace P2Service.Tests
                 BinaryReader synchronized = Reader(listener.Receive(PpCommand.SEND_EVENT_SYNCHRONIZED));
                 CommandDecoder.ReadClientInfo(synchronized);
                 Assert.Empty(PpProtocolCodec.ReadStrings(synchronized));
-                Assert.Contains("eventuser01", PpProtocolCodec.ReadStrings(synchronized));
+                Assert.Equal(new[] { "eventuser01" }, PpProtocolCodec.ReadStrings(synchronized));
             }
         }
 

@@ -951,8 +951,6 @@ namespace PortablePersonality.Service
                 {
                     if (0 < SendCmd_SendProfile(client, item))
                     {
-                        dtSessionData.SentProfiles.Add(item.AccountName);
-
                         if (OnProfileDistributed != null)
                         {
                             OnProfileDistributed(this, item, client);
