@@ -119,13 +119,13 @@ namespace PortablePersonality.Service
             outCleanProfileXml.AppendChild((XmlNode)dec);
             XmlElement rootNode = outCleanProfileXml.CreateElement("pp");
             XmlNode rootChild = rootNode;
+            // this will return the root list node with all its child nodes cleaned (an info directly under it as under any list)
+            if (!CreateCleanProfileRecursive(dirtyProfileXml.ChildNodes[1].ChildNodes[1], ref rootChild))
+                return false;
             // iterate through the dirty profile creating a clean one as we go
-            foreach (XmlNode sourceList in dirtyProfileXml.ChildNodes[1].ChildNodes[1].ChildNodes)
+            foreach (XmlNode sourceList in rootChild.ChildNodes)
             {
-                // this will return a list node will all its child nodes cleaned
-                if (!CreateCleanProfileRecursive(sourceList, ref rootChild))
-                    return false;
-                rootNode.AppendChild(outCleanProfileXml.ImportNode(rootChild, true));
+                rootNode.AppendChild(outCleanProfileXml.ImportNode(sourceList, true));
             }
             outCleanProfileXml.AppendChild(rootNode);
             return true;
@@ -215,6 +215,10 @@ namespace PortablePersonality.Service
                         return false; // merging would create ambigious information
                 }
             }
+            // in SUBTRACT mode, the result's nodes that no left operand's node matches leave the result (the relative complement)
+            List<XmlNode> unmatchedNodes = new List<XmlNode>();
+            foreach (XmlNode resultNode in rightOpAndResult.ChildNodes)
+                unmatchedNodes.Add(resultNode);
             for (iCountLeftOpNodes = 0; iCountLeftOpNodes < leftOp.ChildNodes.Count; iCountLeftOpNodes++)
             {
                 appendNode = false;
@@ -279,7 +283,10 @@ namespace PortablePersonality.Service
                             if (appendNode)
                             {
                                 if (mode == PpXmlProcessingMode.MERGE || mode == PpXmlProcessingMode.SUBTRACT)
+                                {
+                                    unmatchedNodes.Remove(curRightOpAndResultNode);
                                     break; // we are done withh this node
+                                }
                                 else if (mode == PpXmlProcessingMode.MERGE_DUPLICATE_KEYS)
                                 {
                                     // first we replace the first occurance with the now merged node ...
@@ -312,6 +319,9 @@ namespace PortablePersonality.Service
                     }
                 }
             } // left operand child nodes
+            if (mode == PpXmlProcessingMode.SUBTRACT)
+                foreach (XmlNode unmatchedNode in unmatchedNodes)
+                    XmlTools.RemoveNode(unmatchedNode);
             return true;
         }
 
@@ -327,6 +337,10 @@ namespace PortablePersonality.Service
             XmlNode curLeftOpNode, curRightOpAndResultNode;
             int curRightOpAndResultNodeCount, nodeCountRightOpAndResult;
 
+            // in SUBTRACT mode, the result's nodes that no left operand's node matches leave the result (the relative complement)
+            List<XmlNode> unmatchedNodes = new List<XmlNode>();
+            foreach (XmlNode resultNode in rightOpAndResult.ChildNodes)
+                unmatchedNodes.Add(resultNode);
             for (int iLeftOpNode = 0; iLeftOpNode < leftOp.ChildNodes.Count; iLeftOpNode++)
             {
                 appendNode = false;
@@ -374,6 +388,7 @@ namespace PortablePersonality.Service
                                 {
                                     // replace the node in the result with the merged one
                                     rightOpAndResult.ReplaceChild(curRightOpAndResultNode, rightOpAndResult.ChildNodes[curRightOpAndResultNodeCount]);
+                                    unmatchedNodes.Remove(curRightOpAndResultNode);
                                     break;
                                 }
                                 else if (mode == PpXmlProcessingMode.MERGE_DUPLICATE_KEYS)
@@ -409,6 +424,9 @@ namespace PortablePersonality.Service
                     }
                 }
             } // left operand child nodes
+            if (mode == PpXmlProcessingMode.SUBTRACT)
+                foreach (XmlNode unmatchedNode in unmatchedNodes)
+                    XmlTools.RemoveNode(unmatchedNode);
             return true;
         }
 

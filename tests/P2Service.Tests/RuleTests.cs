@@ -125,7 +125,7 @@ namespace P2Service.Tests
         {
             string info = "<info id=\"{0}\" mergemode=\"{1}\"><value src=\"1\">{2}</value><value src=\"2\">{3}</value></info>";
             XmlDocument dirty = Doc("<?xml version=\"1.0\"?><root><sources><src key=\"1\" ver=\"1\">" + S1 + "</src><src key=\"2\" ver=\"1\">" + S2 + "</src></sources>"
-                + "<list id=\"profile\"><list id=\"prefs\"><info id=\"volume\" mergemode=\"1\"><value src=\"1\">7</value></info><item id=\"all\">"
+                + "<list id=\"profile\"><info id=\"level\" mergemode=\"1\"><value src=\"1\">4</value></info><list id=\"prefs\"><info id=\"volume\" mergemode=\"1\"><value src=\"1\">7</value></info><item id=\"all\">"
                 + string.Format(info, "key", (int)PpMergeMode.MERGE_KEY, "k", "k").Replace("<value src=\"2\">k</value>", "")
                 + string.Format(info, "union", (int)PpMergeMode.UNION, "a", "b").Replace("src=\"1\"", "src=\"1;2\"")
                 + string.Format(info, "product", (int)PpMergeMode.MULTIPLY_KEY, "2", "1.5")
@@ -134,6 +134,7 @@ namespace P2Service.Tests
                 + string.Format(info, "xor", (int)PpMergeMode.XOR_KEY, "true", "true")
                 + "</item></list></list></root>");
             XmlDocument cleanDoc = Clean(dirty);
+            Assert.Equal("4", cleanDoc.SelectSingleNode("/pp/level").InnerText);
             Assert.Equal("7", cleanDoc.SelectSingleNode("/pp/prefs/volume").InnerText);
             XmlNode all = cleanDoc.SelectSingleNode("/pp/prefs/all");
             Func<string, string> clean = id => string.Join(";", all.SelectNodes(id).Cast<XmlNode>().Select(n => n.InnerText).OrderBy(v => v));

@@ -73,7 +73,7 @@ namespace P2Service.Tests
             string providerFile = m_fixture.ProfilePath("sessionuser1_" + provider + ".xml");
             using (AppClient app = new AppClient(m_fixture.Port))
             {
-                app.Session("sessionuser1", provider, PpProfilingMode.Normal, "color", "3");
+                app.Session("sessionuser1", provider, PpProfilingMode.Normal, "color", "3", "shape", "2");
                 Assert.Equal("3", Count(LoadXml(providerFile), "color"));
                 Assert.Equal("3", Count(LoadXml(m_fixture.ProfilePath("sessionuser1.xml")), "color"));
                 Assert.True(File.Exists(m_fixture.ProfilePath("dbg/sessionuser1_" + provider + "_session.xml")));
@@ -81,6 +81,7 @@ namespace P2Service.Tests
                 app.Session("sessionuser1", provider, PpProfilingMode.Normal, "color", "5");
                 XmlDocument normal = LoadXml(providerFile);
                 Assert.Equal("5", Count(normal, "color"));
+                Assert.Equal("2", Count(normal, "shape"));
                 Assert.Equal("2", normal.SelectSingleNode("/root/sources/src/@ver").Value);
 
                 app.Session("sessionuser1", provider, PpProfilingMode.Append, "size", "7");
@@ -90,6 +91,7 @@ namespace P2Service.Tests
                 XmlDocument account = LoadXml(m_fixture.ProfilePath("sessionuser1.xml"));
                 Assert.Equal("7", Count(account, "size"));
                 Assert.Equal("5", Count(account, "color"));
+                Assert.Equal("2", Count(account, "shape"));
             }
         }
 
