@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Xml;
 using PortablePersonality.Protocol;
@@ -33,6 +34,7 @@ namespace PortablePersonality.Service
                     return true;
             else if (toSubtract.Count == oldAndResult.Sources.Length) {
                 oldAndResult.Xml = (XmlDocument)update.Xml.Clone();
+                oldAndResult.Sources = XmlTools.RetrieveProfileSources(oldAndResult.Xml);
                 return true;
             } else {
                 XmlDocument workdoc;
@@ -433,6 +435,7 @@ namespace PortablePersonality.Service
         private static bool MergeInfoNodes(XmlNode leftOp, ref XmlNode rightOpAndResult, PpXmlProcessingMode mode, Dictionary<string, ProfileSource> leftOpSources, ref Dictionary<ProfileSource, string> rightOpAndResultSources, ref List<string> errorMsg)
         {
             XmlNode tmp = rightOpAndResult;
+            string unmergedValues = rightOpAndResult.InnerXml;
 
             PpMergeMode[] mergeModeType = new PpMergeMode[2];
             XmlNode[] curOpNode = new XmlNode[] { leftOp, rightOpAndResult };
@@ -498,7 +501,7 @@ namespace PortablePersonality.Service
                 // fix sources so they don't intersect
                 foreach (XmlNode curPeerValueNode in leftOp.ChildNodes)
                 {
-                    XmlNode clone = curPeerValueNode;
+                    XmlNode clone = curPeerValueNode.Clone();
                     cloneQueue.Push(clone);
 
                     MapSourceKeys(clone, leftOpSources, ref rightOpAndResultSources, addedSources);
@@ -541,12 +544,15 @@ namespace PortablePersonality.Service
                 AddSourceNodes(rightOpAndResult.OwnerDocument, addedSources, ref rightOpAndResultSources);
                 rightOpAndResult = tmp;
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 foreach (ProfileSource addedSource in addedSources)
                 {
                     rightOpAndResultSources.Remove(addedSource);
                 }
+                rightOpAndResult.InnerXml = unmergedValues;
+                errorMsg.Add(e.Message);
+                return false;
             }
             return true;
         }
@@ -675,8 +681,8 @@ namespace PortablePersonality.Service
                         {
                             // we expect floating point numbers
                             numeric = true;
-                            leftDouble = double.Parse(leftContent);
-                            rightDouble = double.Parse(rightContent);
+                            leftDouble = double.Parse(leftContent, CultureInfo.InvariantCulture);
+                            rightDouble = double.Parse(rightContent, CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -820,18 +826,18 @@ namespace PortablePersonality.Service
                 {
                     if (mergeMode == PpMergeMode.ADD_KEY)
                     {
-                        leftOp.FirstChild.Value = numeric ? String.Format("{0}", leftDouble + rightDouble) : String.Format("{0}", leftNum + rightNum);
+                        leftOp.FirstChild.Value = numeric ? String.Format(CultureInfo.InvariantCulture, "{0}", leftDouble + rightDouble) : String.Format("{0}", leftNum + rightNum);
                     }
                     else if (mergeMode == PpMergeMode.MULTIPLY_KEY)
                     {
-                        leftOp.FirstChild.Value = numeric ? String.Format("{0}", leftDouble * rightDouble) : String.Format("{0}", leftNum * rightNum);
+                        leftOp.FirstChild.Value = numeric ? String.Format(CultureInfo.InvariantCulture, "{0}", leftDouble * rightDouble) : String.Format("{0}", leftNum * rightNum);
                     }
                     else if (mergeMode == PpMergeMode.PLUS_KEY)
                     {
                         if (numeric)
                         {
                             double sum = leftDouble + rightDouble;
-                            leftOp.FirstChild.Value = sum > 0 ? String.Format("{0}", sum) : "0";
+                            leftOp.FirstChild.Value = sum > 0 ? String.Format(CultureInfo.InvariantCulture, "{0}", sum) : "0";
                         }
                         else
                         {
@@ -844,7 +850,7 @@ namespace PortablePersonality.Service
                         if (numeric)
                         {
                             double sum = leftDouble * rightDouble;
-                            leftOp.FirstChild.Value = sum > 0 ? String.Format("{0}", sum) : "1";
+                            leftOp.FirstChild.Value = sum > 0 ? String.Format(CultureInfo.InvariantCulture, "{0}", sum) : "1";
                         }
                         else
                         {
@@ -869,17 +875,17 @@ namespace PortablePersonality.Service
                 {
                     if (mergeMode == PpMergeMode.ADD_KEY)
                     {
-                        leftOp.FirstChild.Value = numeric ? String.Format("{0}", leftDouble - rightDouble) : String.Format("{0}", leftNum - rightNum);
+                        leftOp.FirstChild.Value = numeric ? String.Format(CultureInfo.InvariantCulture, "{0}", leftDouble - rightDouble) : String.Format("{0}", leftNum - rightNum);
                     }
                     else if (mergeMode == PpMergeMode.MULTIPLY_KEY)
                     {
-                        leftOp.FirstChild.Value = numeric ? String.Format("{0}", leftDouble * rightDouble) : String.Format("{0}", leftNum * rightNum);
+                        leftOp.FirstChild.Value = numeric ? String.Format(CultureInfo.InvariantCulture, "{0}", leftDouble / rightDouble) : String.Format("{0}", leftNum / rightNum);
                     }
                     else if (mergeMode == PpMergeMode.PLUS_KEY)
                     {
                         if (numeric)
                         {
-                            leftOp.FirstChild.Value = leftDouble > rightDouble ? String.Format("{0}", leftDouble - rightDouble) : "0";
+                            leftOp.FirstChild.Value = leftDouble > rightDouble ? String.Format(CultureInfo.InvariantCulture, "{0}", leftDouble - rightDouble) : "0";
                         }
                         else
                         {
@@ -890,7 +896,7 @@ namespace PortablePersonality.Service
                     {
                         if (numeric)
                         {
-                            leftOp.FirstChild.Value = leftDouble > rightDouble ? String.Format("{0}", leftDouble / rightDouble) : "1";
+                            leftOp.FirstChild.Value = leftDouble > rightDouble ? String.Format(CultureInfo.InvariantCulture, "{0}", leftDouble / rightDouble) : "1";
                         }
                         else
                         {
@@ -919,7 +925,8 @@ namespace PortablePersonality.Service
 
         private static bool ValidateAndRepairListNode(ref XmlNode listNode, ref Dictionary<string, ProfileSource> dictSources, ref List<string> errorMsg)
         {
-            errorMsg = new List<string>();
+            if (errorMsg == null)
+                errorMsg = new List<string>();
             if (listNode.Name != "list")
                 throw new ArgumentException("Node is not a list node");
             if (!listNode.HasChildNodes)
@@ -1189,8 +1196,9 @@ namespace PortablePersonality.Service
             }
             if (sourcesNode.HasChildNodes)
             {
-                foreach (XmlNode sourceNode in sourcesNode.ChildNodes)
+                for (int i = sourcesNode.ChildNodes.Count - 1; i >= 0; i--)
                 {
+                    XmlNode sourceNode = sourcesNode.ChildNodes[i];
                     if (!sourceNode.Name.Equals("src"))
                     {
                         errorMsg.Add("Sources contributer node must be named \"src\": " + sourceNode.InnerXml);
@@ -1289,6 +1297,15 @@ namespace PortablePersonality.Service
             XmlNode[] cleanInfoNodes = null;
             for (int iInfoNodeCount = 0; iInfoNodeCount < dirtyNode.ChildNodes.Count; iInfoNodeCount++)
             {
+                if (0 == String.Compare(dirtyNode.ChildNodes[iInfoNodeCount].Name, "list", true))
+                {
+                    // a list inside an item (validation allows it) is cleaned as any list
+                    XmlNode cleanListChild = null;
+                    if (!CreateCleanProfileRecursive(dirtyNode.ChildNodes[iInfoNodeCount], ref cleanListChild))
+                        return false;
+                    cleanNode.AppendChild(cleanListChild);
+                    continue;
+                }
                 CreateCleanInfoNode(dirtyNode.ChildNodes[iInfoNodeCount], out cleanInfoNodes);
                 if (cleanInfoNodes == null)
                     continue;
@@ -1372,11 +1389,11 @@ namespace PortablePersonality.Service
                         {
                             if (mergeMode == PpMergeMode.ADD_KEY || mergeMode == PpMergeMode.PLUS_KEY)
                             {
-                                dblResult += double.Parse(curContent);
+                                dblResult += double.Parse(curContent, CultureInfo.InvariantCulture);
                             }
                             else if (mergeMode == PpMergeMode.MULTIPLY_KEY || mergeMode == PpMergeMode.INTERSECT_KEY)
                             {
-                                dblResult *= double.Parse(curContent);
+                                dblResult *= double.Parse(curContent, CultureInfo.InvariantCulture);
                             }
                         }
                         catch (Exception)
@@ -1385,7 +1402,7 @@ namespace PortablePersonality.Service
                         }
                     }
                     cleanNode = dirtyNode.OwnerDocument.CreateElement(id);
-                    cleanNode.AppendChild(dirtyNode.OwnerDocument.CreateTextNode(dblResult.ToString()));
+                    cleanNode.AppendChild(dirtyNode.OwnerDocument.CreateTextNode(dblResult.ToString(CultureInfo.InvariantCulture)));
                     cleanNodesQueue.Push(cleanNode);
                 }
                 else

@@ -108,6 +108,8 @@ namespace PortablePersonality.Protocol
                 return null;
             if (length < 0)
                 throw new PpCommandParserException("Negative length " + length);
+            if (length > reader.BaseStream.Length - reader.BaseStream.Position)
+                throw new EndOfStreamException();
             byte[] bytes = reader.ReadBytes(length);
             if (bytes.Length != length)
                 throw new EndOfStreamException();

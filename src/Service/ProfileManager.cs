@@ -212,7 +212,7 @@ namespace PortablePersonality.Service
         public bool TryGetAccountMemoryProfile(string accountName, out DirtyMemoryProfile accountProfile)
         {
             accountProfile = null;
-            return m_accountProfiles.TryGetValue(accountName, out accountProfile);
+            lock (m_accountProfiles) return m_accountProfiles.TryGetValue(accountName, out accountProfile);
         }
 
         public void AddAccountMemoryProfile(MemoryProfile profile)
@@ -226,7 +226,7 @@ namespace PortablePersonality.Service
                 throw new ArgumentException("profile must not be a DirtyMemoryProviderProfile");
             }
 
-            m_accountProfiles[profile.AccountName] = XmlTools.CreateDirtyMemoryProfile(profile);
+            lock (m_accountProfiles) m_accountProfiles[profile.AccountName] = XmlTools.CreateDirtyMemoryProfile(profile);
         }
 
         public void AddAccountMemoryProfile(DirtyMemoryProfile profile)
@@ -236,12 +236,12 @@ namespace PortablePersonality.Service
                 throw new ArgumentException("profile must not be a MemoryProviderProfile");
             }
             
-            m_accountProfiles[profile.AccountName] = profile;
+            lock (m_accountProfiles) m_accountProfiles[profile.AccountName] = profile;
         }
 
         public bool RemoveAccountMemoryProfile(string accountName)
         {
-            return m_accountProfiles.Remove(accountName);
+            lock (m_accountProfiles) return m_accountProfiles.Remove(accountName);
         }
 
         // Updates the Account Profile of the user of the session profile.
@@ -384,6 +384,8 @@ namespace PortablePersonality.Service
 
                         if (localAccountProfileInfo.FileInfo.Exists && localAccountProfileInfo.FileInfo.Length > 3000000) {
                             BackupInvalidProfile(localAccountProfileInfo.FileInfo, "Account profile of account " + localAccountProfileInfo.AccountName + " is bigger than 3MB and will be backed up and cleared.");
+                            DirtyMemoryProfile clearedProfile;
+                            return CreateAccountProfile(oldProfile, clientWhoUpdated, out clearedProfile, ref errorMsg);
                         }
                     }
 
@@ -460,6 +462,8 @@ namespace PortablePersonality.Service
 
                         if (localProfileInfo.FileInfo.Exists && localProfileInfo.FileInfo.Length > 3000000) {
                             BackupInvalidProfile(localProfileInfo.FileInfo, "Account profile of account " + localProfileInfo.AccountName + " is bigger than 3MB and will be backed up and cleared.");
+                            DirtyMemoryProfile clearedProfile;
+                            return CreateAccountProfile(newProfile, clientWhoUpdated, out clearedProfile, ref errorLogs);
                         }
                     }
 
@@ -551,7 +555,7 @@ namespace PortablePersonality.Service
         }
         private bool TryGetAccountProfileInfo(string accountName, out LocalAccountProfile accountProfileInfo)
         {
-            return m_accountProfileInfos.TryGetValue(accountName, out accountProfileInfo);
+            lock (m_accountProfileInfos) return m_accountProfileInfos.TryGetValue(accountName, out accountProfileInfo);
         }
         private bool TryGetProviderProfileInfo(string accountName, Guid providerGuid, out LocalProviderProfile providerProfileInfo)
         {
@@ -559,6 +563,7 @@ namespace PortablePersonality.Service
 
             providerProfileInfo = null;
 
+            lock (m_providerProfileInfos)
             if (m_providerProfileInfos.TryGetValue(accountName, out infos))
             {
                 foreach (LocalProviderProfile info in infos)
@@ -578,6 +583,7 @@ namespace PortablePersonality.Service
             providerProfiles = null;
             List<LocalProviderProfile> infos = null;
 
+            lock (m_providerProfileInfos)
             if (m_providerProfileInfos.TryGetValue(accountName, out infos))
             {
                 providerProfiles = infos.ToArray();
@@ -704,6 +710,8 @@ namespace PortablePersonality.Service
                         xmlWriter.Close();
                 }
 
+                RemoveAccountMemoryProfile(profile.AccountName);
+                RemoveAccountProfileInfo(profile.AccountName);
                 string exceptionString = "Cannot create profile for user account \"" + profile.AccountName + "\" at location \"" + localProfileInfo.FileInfo.FullName + "\". Exception: " + e.ToString();
                 errorLogs.Add(exceptionString);
                 return false;
@@ -850,17 +858,18 @@ namespace PortablePersonality.Service
 
         private void AddAccountProfileInfo(LocalAccountProfile profile)
         {
-            m_accountProfileInfos[profile.AccountName] = profile;
+            lock (m_accountProfileInfos) m_accountProfileInfos[profile.AccountName] = profile;
         }
         private bool RemoveAccountProfileInfo(string accountName)
         {
-            return m_accountProfileInfos.Remove(accountName);
+            lock (m_accountProfileInfos) return m_accountProfileInfos.Remove(accountName);
         }
 
         private void AddProviderProfileInfo(LocalProviderProfile profile)
         {
             List<LocalProviderProfile> infos = null;
 
+            lock (m_providerProfileInfos)
             if (!m_providerProfileInfos.TryGetValue(profile.AccountName, out infos))
             {
                 m_providerProfileInfos.Add(profile.AccountName, new List<LocalProviderProfile>(new LocalProviderProfile[] { profile }));
@@ -875,6 +884,7 @@ namespace PortablePersonality.Service
         {
             List<LocalProviderProfile> infos = null;
 
+            lock (m_providerProfileInfos)
             if (m_providerProfileInfos.TryGetValue(accountName, out infos))
             {
                 for (int i = 0; i < infos.Count; ++i)
@@ -981,18 +991,24 @@ namespace PortablePersonality.Service
         {
             get
             {
-                LocalAccountProfile[] result = new LocalAccountProfile[m_accountProfileInfos.Values.Count];
-                m_accountProfileInfos.Values.CopyTo(result, 0);
-                return result;
+                lock (m_accountProfileInfos)
+                {
+                    LocalAccountProfile[] result = new LocalAccountProfile[m_accountProfileInfos.Values.Count];
+                    m_accountProfileInfos.Values.CopyTo(result, 0);
+                    return result;
+                }
             }
         }
         public DirtyMemoryProfile[] MemoryAccountProfiles
         {
             get
             {
-                DirtyMemoryProfile[] result = new DirtyMemoryProfile[m_accountProfiles.Values.Count];
-                m_accountProfiles.Values.CopyTo(result, 0);
-                return result;
+                lock (m_accountProfiles)
+                {
+                    DirtyMemoryProfile[] result = new DirtyMemoryProfile[m_accountProfiles.Values.Count];
+                    m_accountProfiles.Values.CopyTo(result, 0);
+                    return result;
+                }
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using PortablePersonality.Protocol;
@@ -55,6 +56,12 @@ namespace P2Service.Tests
             Assert.Equal("3@1;5@2", Values(result, "color"));
             Assert.Equal("color@1;2", Values(result, "color", "name"));
             Assert.Equal("8", Clean(result).SelectSingleNode("/pp/prefs/color/count").InnerText);
+
+            // a value that cannot be merged is reported, and the result's info stays as it was
+            XmlDocument unmerged = Profile(S1, 1, "color", "3");
+            Assert.True(ProfileMerger.AddProfiles(Profile(S1, 2, "color", "x"), ref unmerged, ref errors));
+            Assert.Single(errors);
+            Assert.Equal("3@1;x@1", Values(unmerged, "color"));
         }
 
         [Fact]
@@ -75,16 +82,18 @@ namespace P2Service.Tests
         {
             string xml = "<?xml version=\"1.0\"?><root><sources><src key=\"1\" ver=\"1\">" + S1 + "</src></sources><list id=\"profile\"><list id=\"prefs\" mergekeys=\"name\"><item id=\"color\">"
                 + "<info id=\"name\" mergemode=\"1\"><value src=\"1\">color</value></info><info id=\"add\" mergemode=\"" + (int)PpMergeMode.ADD_KEY + "\"><value src=\"1\">{0}</value></info>"
-                + "<info id=\"plus\" mergemode=\"" + (int)PpMergeMode.PLUS_KEY + "\"><value src=\"1\">{0}</value></info></item></list></list></root>";
+                + "<info id=\"plus\" mergemode=\"" + (int)PpMergeMode.PLUS_KEY + "\"><value src=\"1\">{0}</value></info>"
+                + "<info id=\"product\" mergemode=\"" + (int)PpMergeMode.MULTIPLY_KEY + "\"><value src=\"1\">{1}</value></info></item></list></list></root>";
             List<string> errors = new List<string>();
 
-            XmlDocument up = Doc(string.Format(xml, 3));
-            Assert.True(ProfileMerger.SubtractProfiles(Doc(string.Format(xml, 5)), ref up, ref errors));
+            XmlDocument up = Doc(string.Format(xml, 3, "2.5"));
+            Assert.True(ProfileMerger.SubtractProfiles(Doc(string.Format(xml, 5, "7.5")), ref up, ref errors));
             Assert.Equal("2@1", Values(up, "color", "add"));
             Assert.Equal("2@1", Values(up, "color", "plus"));
+            Assert.Equal("3@1", Values(up, "color", "product"));
 
-            XmlDocument down = Doc(string.Format(xml, 5));
-            Assert.True(ProfileMerger.SubtractProfiles(Doc(string.Format(xml, 3)), ref down, ref errors));
+            XmlDocument down = Doc(string.Format(xml, 5, 1));
+            Assert.True(ProfileMerger.SubtractProfiles(Doc(string.Format(xml, 3, 1)), ref down, ref errors));
             Assert.Equal("-2@1", Values(down, "color", "add"));
             Assert.Equal("0@1", Values(down, "color", "plus"));
         }
@@ -103,6 +112,10 @@ namespace P2Service.Tests
             Assert.True(ProfileMerger.UpdateProfile(XmlTools.CreateDirtyMemoryProfile(new MemoryProfile("rulesuser01", Profile(S1, 3, "color", "7"))), ref old, ref errors));
             Assert.Equal("4@2;7@1", Values(old.Xml, "color"));
             Assert.Equal(new[] { S2 + "@2", S1 + "@3" }, old.Sources.Select(s => s.Guid + "@" + s.Version).OrderBy(s => s.StartsWith(S1.ToString())));
+
+            // every source newer: the update replaces the profile, its sources too
+            Assert.True(ProfileMerger.UpdateProfile(XmlTools.CreateDirtyMemoryProfile(new MemoryProfile("rulesuser01", Doc(ServiceFixture.ProfileXml(new[] { S1, S2 }, 4, "color", "1", "size", "2")))), ref old, ref errors));
+            Assert.Equal(new[] { S1 + "@4", S2 + "@4" }, old.Sources.Select(s => s.Guid + "@" + s.Version).OrderBy(s => s.StartsWith(S2.ToString())));
         }
 
         [Fact]
@@ -115,6 +128,11 @@ namespace P2Service.Tests
             Assert.Equal("8@1", Values(doc, "color"));
             Assert.Empty(doc.SelectNodes("//info[@id='bad']"));
             Assert.Equal("1@1", Values(doc, "size"));
+
+            // every invalid source is dropped, not only the first
+            XmlDocument badSources = Doc(ServiceFixture.ProfileXml(new[] { S1 }, 1, "color", "3").Replace("</sources>", "<src>" + S2 + "</src><src>" + S2 + "</src></sources>"));
+            Assert.True(ProfileMerger.ValidateAndRepairProfile(ref badSources, ref errors));
+            Assert.Equal(S1.ToString(), badSources.SelectSingleNode("/root/sources").InnerText);
 
             XmlDocument empty = Doc("<root><sources/><list id=\"profile\"/></root>");
             Assert.False(ProfileMerger.ValidateAndRepairProfile(ref empty, ref errors));
@@ -132,8 +150,19 @@ namespace P2Service.Tests
                 + string.Format(info, "and", (int)PpMergeMode.AND_KEY, "true", "false")
                 + string.Format(info, "or", (int)PpMergeMode.OR_KEY, "true", "false")
                 + string.Format(info, "xor", (int)PpMergeMode.XOR_KEY, "true", "true")
+                + "<list id=\"sub\"><info id=\"deep\" mergemode=\"1\"><value src=\"1\">d</value></info></list>"
                 + "</item></list></list></root>");
-            XmlDocument cleanDoc = Clean(dirty);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // numbers in the profiles have a decimal point, whatever the culture
+            XmlDocument cleanDoc;
+            try
+            {
+                cleanDoc = Clean(dirty);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.Equal("4", cleanDoc.SelectSingleNode("/pp/level").InnerText);
             Assert.Equal("7", cleanDoc.SelectSingleNode("/pp/prefs/volume").InnerText);
             XmlNode all = cleanDoc.SelectSingleNode("/pp/prefs/all");
@@ -144,6 +173,7 @@ namespace P2Service.Tests
             Assert.Equal("False", clean("and"));
             Assert.Equal("True", clean("or"));
             Assert.Equal("False", clean("xor"));
+            Assert.Equal("d", all.SelectSingleNode("sub/deep").InnerText);
         }
 
         [Fact]
@@ -159,15 +189,22 @@ namespace P2Service.Tests
                 app.Item("color", "prefs");
                 app.Info("name", "color", PpMergeMode.MERGE_KEY, "prefs/color");
                 app.Info("size", "9", PpMergeMode.ADD_KEY, "prefs/color");
+                // a merge key of the outer item sent after the nodes of a list inside it
+                app.Item("shape", "prefs");
+                app.Send(PpCommand.SEND_LIST, w => { PpProtocolCodec.WriteString(w, "sub"); PpProtocolCodec.WriteStrings(w, new string[0]); PpProtocolCodec.WriteStrings(w, new[] { "key2" }); PpProtocolCodec.WriteString(w, "prefs/shape"); });
+                app.Item("x", "prefs/shape/sub");
+                app.Info("key2", "x", PpMergeMode.MERGE_KEY, "prefs/shape/sub/x");
+                app.Info("name", "shape", PpMergeMode.PLUS_KEY, "prefs/shape");
                 app.EndSession();
             }
             XmlDocument doc = new XmlDocument();
             doc.Load(m_fixture.ProfilePath("rulesuser01_" + provider + ".xml"));
             XmlNode item = doc.SelectSingleNode("//item[@id='color']");
-            Assert.Single(doc.SelectNodes("//item"));
+            Assert.Single(doc.SelectNodes("//item[@id='color']"));
             Assert.Equal(((int)PpMergeMode.MERGE_KEY).ToString(), item.SelectSingleNode("info[@id='name']/@mergemode").Value);
             Assert.Equal(((int)Config.DefaultMergeMode).ToString(), item.SelectSingleNode("info[@id='count']/@mergemode").Value);
             Assert.Equal("9", item.SelectSingleNode("info[@id='size']/value").InnerText);
+            Assert.Equal(((int)PpMergeMode.MERGE_KEY).ToString(), doc.SelectSingleNode("//item[@id='shape']/info[@id='name']/@mergemode").Value);
 
             using (AppClient app = new AppClient(m_fixture.Port))
             {

@@ -18,7 +18,7 @@ namespace P2Service.Tests
     public class ServiceFixture : IDisposable
     {
         public static readonly Guid LoadedSource1 = Guid.NewGuid(), LoadedSource2 = Guid.NewGuid();
-        public static readonly string[] Accounts = { "loadeduser1", "sessionuser1", "infouser01", "syncuser01", "eventuser01", "cleanuser01", "clientuser1", "rulesuser01" };
+        public static readonly string[] Accounts = { "loadeduser1", "sessionuser1", "infouser01", "syncuser01", "eventuser01", "cleanuser01", "clientuser1", "rulesuser01", "brokenuser1", "bigprofile1" };
 
         private TestService m_service = new TestService();
 
@@ -35,6 +35,7 @@ namespace P2Service.Tests
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Config.RegistryKey))
                 key.SetValue("accounts", AccountValues(Accounts));
             File.WriteAllText(ProfilePath("loadeduser1.xml"), ProfileXml(new[] { LoadedSource1, LoadedSource2 }, 4, "color", "3", "size", "5"));
+            File.WriteAllText(ProfilePath("bigprofile1.xml"), ProfileXml(new[] { LoadedSource1 }, 1, "color", "3") + "<!--" + new string('x', 3000000) + "-->");
             File.WriteAllText(ProfilePath("strangeuser1.xml"), ProfileXml(new[] { LoadedSource1 }, 1, "color", "3"));
             File.WriteAllText(ProfilePath("notaprofile.txt"), "nothing");
 

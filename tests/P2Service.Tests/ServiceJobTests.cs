@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -92,6 +93,21 @@ namespace P2Service.Tests
                 Assert.Equal("7", Count(account, "size"));
                 Assert.Equal("5", Count(account, "color"));
                 Assert.Equal("2", Count(account, "shape"));
+
+                // an account profile that could not be created is created by the next session
+                XmlDocument brokenXml = new XmlDocument();
+                brokenXml.LoadXml("<root/>");
+                Stream broken = null;
+                CommandEncoder.Enc_SEND_PROFILE(ref broken, new MemoryProfile("brokenuser1", brokenXml));
+                app.SendRaw(((MemoryStream)broken).ToArray());
+                app.Session("brokenuser1", provider, PpProfilingMode.Normal, "color", "4");
+                Assert.Equal("4", Count(LoadXml(m_fixture.ProfilePath("brokenuser1.xml")), "color"));
+
+                // an account profile bigger than 3MB is backed up and cleared
+                app.Session("bigprofile1", provider, PpProfilingMode.Normal, "color", "4");
+                Assert.True(File.Exists(m_fixture.ProfilePath("invalid/bigprofile1.xml")));
+                Assert.True(new FileInfo(m_fixture.ProfilePath("bigprofile1.xml")).Length < 3000000);
+                Assert.Equal("4", Count(LoadXml(m_fixture.ProfilePath("bigprofile1.xml")), "color"));
             }
         }
 
@@ -208,19 +224,30 @@ namespace P2Service.Tests
         [Fact]
         public void RegisteredListener_GetsUpdatedDistributedAndSynchronizedEvents()
         {
+            List<Client> updatedClients = new List<Client>();
+            CommandSentHandler sent = (sender, command, client) => { if (command == PpCommand.SEND_EVENT_PROFILE_UPDATED) updatedClients.Add(client); };
             using (AppClient listener = new AppClient(m_fixture.Port))
             using (AppClient provider = new AppClient(m_fixture.Port))
             using (AppClient peer = new AppClient(m_fixture.Port))
             {
-                listener.Send(PpCommand.SEND_REG_PROFILE_LISTENER, w => { w.Write((int)(EventType.ProfileUpdated | EventType.ProfileDistributed | EventType.Synchronized)); PpProtocolCodec.WriteStrings(w, new[] { "eventuser01" }); });
-                listener.ProfileInfos();
+                AppClient gone = new AppClient(m_fixture.Port);
+                foreach (AppClient client in new[] { gone, listener })
+                {
+                    client.Send(PpCommand.SEND_REG_PROFILE_LISTENER, w => { w.Write((int)(EventType.ProfileUpdated | EventType.ProfileDistributed | EventType.Synchronized)); PpProtocolCodec.WriteStrings(w, new[] { "eventuser01" }); });
+                    client.ProfileInfos();
+                }
+                gone.Dispose(); // a listener that leaves gets no more events
+                Thread.Sleep(1000);
+                Controller.Instance.OnCommandSent += sent;
                 Guid providerGuid = Guid.NewGuid();
                 provider.Session("eventuser01", providerGuid, PpProfilingMode.Normal, "color", "3");
+                Controller.Instance.OnCommandSent -= sent;
+                Assert.True(updatedClients.Single().Device.IsConnected);
 
                 BinaryReader updated = Reader(listener.Receive(PpCommand.SEND_EVENT_PROFILE_UPDATED));
                 Assert.Equal("eventuser01", PpProtocolCodec.ReadString(updated));
                 Assert.Equal(providerGuid, CommandDecoder.ReadClientInfo(updated).GUID);
-                Assert.Contains("<value src=\"1\">3</value>", PpProtocolCodec.ReadString(updated));
+                Assert.Contains("<color><name>color</name><count>3</count></color>", PpProtocolCodec.ReadString(updated));
 
                 // the peer asks for the profile, then hands over: the service asks back and finishes the synchronisation
                 peer.Send(PpCommand.REQ_PROFILE, w => WriteProfileRequest(w, new DirtyProfileInfo("eventuser01", new ProfileSource[0])));

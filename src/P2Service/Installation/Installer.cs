@@ -56,6 +56,7 @@ namespace PortablePersonality.Service.Installation
                 if (psi != null)
                 {
                     Process p = Process.Start(psi);
+                    p.WaitForInputIdle(); // its main window exists from here on
                     SetForegroundWindow(p.MainWindowHandle);
                     p.WaitForExit();
                     p.Close();

@@ -179,7 +179,19 @@ namespace PortablePersonality.Service
                         ProfileManager.Instance.RemoveAccountMemoryProfile(item);
                     }
                 }
+                m_dictSyncSession.Remove(client.ID);
             }
+
+            // remove the client from the event listeners
+            m_listEventListener_ProfileUpdated_All.Remove(client);
+            m_listEventListener_ProfileDistributed_All.Remove(client);
+            m_listEventListener_Synchronized_All.Remove(client);
+            foreach (List<Client> listeners in m_dictEventListener_ProfileUpdated_Specific.Values)
+                listeners.Remove(client);
+            foreach (List<Client> listeners in m_dictEventListener_ProfileDistributed_Specific.Values)
+                listeners.Remove(client);
+            foreach (List<Client> listeners in m_dictEventListener_Synchronized_Specific.Values)
+                listeners.Remove(client);
         }
 
         /// <summary>Initializes Accountname Dictionary with profiles inforamation</summary>
@@ -324,7 +336,8 @@ namespace PortablePersonality.Service
                 {
                     if (m_dictEventListener_ProfileUpdated_Specific.TryGetValue(accountName, out listClients))
                     {
-                        listClients.Add(client);
+                        if (!listClients.Contains(client))
+                            listClients.Add(client);
                     }
                     else
                     {
@@ -337,7 +350,8 @@ namespace PortablePersonality.Service
                 {
                     if (m_dictEventListener_ProfileDistributed_Specific.TryGetValue(accountName, out listClients))
                     {
-                        listClients.Add(client);
+                        if (!listClients.Contains(client))
+                            listClients.Add(client);
                     }
                     else
                     {
@@ -350,7 +364,8 @@ namespace PortablePersonality.Service
                 {
                     if (m_dictEventListener_Synchronized_Specific.TryGetValue(accountName, out listClients))
                     {
-                        listClients.Add(client);
+                        if (!listClients.Contains(client))
+                            listClients.Add(client);
                     }
                     else
                     {
@@ -808,6 +823,7 @@ namespace PortablePersonality.Service
                 if(!m_dictSyncSession.TryGetValue(client.ID, out dtSessionData))
                 {
                     RemoveClient(client);
+                    return;
                 }
 
                 if (Tools.SupportsInterface(cmd.Args[0], "IMemoryProfile"))
@@ -1339,7 +1355,7 @@ namespace PortablePersonality.Service
                                 ref outstrm,
                                 profileInfo,
                                 clientWhoUpdated,
-                                profile);
+                                outmemprofile);
 
                             SendCmd(client, outstrm, PpCommand.SEND_EVENT_PROFILE_UPDATED);
                         }
@@ -1361,7 +1377,7 @@ namespace PortablePersonality.Service
                         ref outstrm,
                         profileInfo,
                         clientWhoUpdated,
-                        profile);
+                        outmemprofile);
 
                     SendCmd(client, outstrm, PpCommand.SEND_EVENT_PROFILE_UPDATED);
                 }

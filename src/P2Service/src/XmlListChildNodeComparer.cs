@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using PortablePersonality.Protocol;
 
@@ -56,8 +57,8 @@ namespace PortablePersonality.Service
                     double rightNumber;
                     try
                     {
-                        leftNumber = double.Parse(leftSortKey);
-                        rightNumber = double.Parse(rightSortKey);
+                        leftNumber = double.Parse(leftSortKey, CultureInfo.InvariantCulture);
+                        rightNumber = double.Parse(rightSortKey, CultureInfo.InvariantCulture);
                     }
                     catch (FormatException)
                     {

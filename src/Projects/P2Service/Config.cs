@@ -155,7 +155,7 @@ namespace PortablePersonality.Service
 
         ~Config ()
         {
-            m_eventLog.Close ();
+            if ( m_eventLog != null ) m_eventLog.Close ();
         }
 
         public void ReloadAccounts ()
@@ -437,7 +437,7 @@ namespace PortablePersonality.Service
         {
             set
             {
-                if ( value < m_ulSourceVersion ) throw new ArgumentOutOfRangeException ( "Version must be higher or equal to the old Version" );
+                if ( value < m_ulSourceVersion ) throw new ArgumentOutOfRangeException ( "value" , "Version must be higher or equal to the old Version" );
                 m_serviceRegKey.SetValue ( "srcversion" , value.ToString () );
                 m_ulSourceVersion = value;
             }

@@ -90,6 +90,8 @@ namespace PortablePersonality.Service
                         return RecvCmd_SendInitSession(command);
                     //Close a session
                     case Protocol.PpCommand.SEND_END_SESSION:
+                        if (!m_bSessionOpen)
+                            return false;
                         m_bSessionOpen = false;
                         return RecvCmd_SendEndSession(command);
                     default://Unknown command
@@ -301,6 +303,9 @@ namespace PortablePersonality.Service
                     m_client.AddWarning("Invalid merge mode of Info Node \"" + parent + Protocol.PpProtocolCodec.SeperatorForParents + id + "\" was corrected to default merge mode " + Config.DefaultMergeMode);
                 }
             }
+            parent = (parent.Length != 0) ? ClientProfileCreator.CONTENT_ROOT_NODE_ID + Protocol.PpProtocolCodec.SeperatorForParents + parent : ClientProfileCreator.CONTENT_ROOT_NODE_ID;
+            if (!CloseOpenNodes(parent))
+                return false;
             String[] mergekeys = null;
             Object[] removed = null;
             if (!m_currentElem.Name.Equals("list"))
@@ -356,7 +361,6 @@ namespace PortablePersonality.Service
                     }
                 }
             }
-            parent = (parent.Length != 0) ? ClientProfileCreator.CONTENT_ROOT_NODE_ID + Protocol.PpProtocolCodec.SeperatorForParents + parent : ClientProfileCreator.CONTENT_ROOT_NODE_ID;
             if (!CreateXmlNode("info", id, parent))
                 return false;
             m_currentElem.SetAttribute("mergemode", m_currentXmlDoc.NamespaceURI, mergeMode.ToString());
