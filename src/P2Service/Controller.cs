@@ -437,7 +437,7 @@ namespace PortablePersonality.Service
             SyncSessionMetaData dtSessionData = null;
             if (m_dictSyncSession.TryGetValue(client.ID, out dtSessionData))
             {
-                if (dtSessionData.HaveExchangedProfiles && !dtSessionData.HasAlreadySychronized)
+                if (dtSessionData.HaveExchangedProfiles && !dtSessionData.HasAlreadySynchronized)
                 {
                     // raise event OnSynchronized
                     if (OnSynchronized != null)
@@ -448,7 +448,7 @@ namespace PortablePersonality.Service
                     dtSessionData.RequestedProfiles.Clear();
                     dtSessionData.UnavailableProfiles.Clear();
                     dtSessionData.SentProfiles.Clear();
-                    dtSessionData.HasAlreadySychronized = true;
+                    dtSessionData.HasAlreadySynchronized = true;
                 }
             }
         }
@@ -1127,12 +1127,12 @@ namespace PortablePersonality.Service
             // Send Clients Info on specified profiles
             if (0 < names.Length)
             {
-                Client[] clientseresults = null;
+                Client[] clientsResults = null;
                 foreach (string accname in names)
                 {
-                    if (TryGetClients(accname, out clientseresults))
+                    if (TryGetClients(accname, out clientsResults))
                     {
-                        foreach (Client client2tell in clientseresults)
+                        foreach (Client client2tell in clientsResults)
                         {
                             stackClientInfo.Push(client2tell.ClientInfo);
                         }
@@ -1189,11 +1189,11 @@ namespace PortablePersonality.Service
 
         private void RecvCmd_SendRelay(Client clientFrom, Command cmd)
         {
-            Guid cliendGuid = (Guid)cmd.Args[0];
+            Guid clientGuid = (Guid)cmd.Args[0];
             byte[] cmdBytes = (byte[])cmd.Args[1];
 
             Client clientTo = null;
-            if (TryGetClient(cliendGuid, out clientTo))
+            if (TryGetClient(clientGuid, out clientTo))
             {
                 PpCommand cmdType = CommandDecoder.RetrieveCommandType(cmdBytes);
                 MemoryStream ms = new MemoryStream(cmdBytes);
@@ -1235,9 +1235,9 @@ namespace PortablePersonality.Service
         {
             Guid g = (Guid)cmd.Args[0];
             client.ClientInfo.GUID = g;
-            string accountNmae = (string)cmd.Args[1];
+            string accountName = (string)cmd.Args[1];
             Stream stm = (Stream)cmd.Args[2];
-            MemoryProfile mp = new MemoryProfile(accountNmae, stm);
+            MemoryProfile mp = new MemoryProfile(accountName, stm);
         }
 
         #endregion RECEIVE Commands

@@ -20,7 +20,7 @@ namespace PortablePersonality.Service
 
         private DirectoryInfo m_dbgDir = null;
         private FileSystemWatcher m_fileSystemWatcher = null;
-        private int m_iFIleSystemWatcherID = 0;
+        private int m_iFileSystemWatcherID = 0;
         private Thread m_thrFSW = null;
 
         public ProfileManager()
@@ -98,7 +98,7 @@ namespace PortablePersonality.Service
                 if (e.FullPath.EndsWith("tmp")) return;
 
                 if (m_thrFSW != Thread.CurrentThread && Thread.CurrentThread.Name == null) {
-                    Thread.CurrentThread.Name = "FSW #" + (Interlocked.Increment(ref m_iFIleSystemWatcherID));
+                    Thread.CurrentThread.Name = "FSW #" + (Interlocked.Increment(ref m_iFileSystemWatcherID));
                     m_thrFSW = Thread.CurrentThread;
                 }
 

@@ -18,7 +18,7 @@ namespace PortablePersonality.Service
         public List<string> SentProfiles { get; private set; }
         public List<string> UnavailableProfiles { get; private set; }
         public List<string> RequestedProfiles { get; private set; }
-        public bool HasAlreadySychronized { get; set; }
+        public bool HasAlreadySynchronized { get; set; }
 
         public void AddSentProfile(string accountName)
         {

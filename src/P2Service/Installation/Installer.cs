@@ -49,10 +49,10 @@ namespace PortablePersonality.Service.Installation
                 imagePath = imagePath.Trim('"');
 
                 FileInfo fInfo = new FileInfo(imagePath);
-                string imagePass = fInfo.DirectoryName;
+                string imageDirectory = fInfo.DirectoryName;
 
                 // Start P2Config with a visible window
-                ProcessStartInfo psi = new ProcessStartInfo(imagePass + @"\P2Config.exe");
+                ProcessStartInfo psi = new ProcessStartInfo(imageDirectory + @"\P2Config.exe");
                 if (psi != null)
                 {
                     Process p = Process.Start(psi);
@@ -63,7 +63,7 @@ namespace PortablePersonality.Service.Installation
                 }
                 else
                 {
-                    throw new Exception("\"" + imagePass + @"\P2Config.exe" + "\" cannot be started");
+                    throw new Exception("\"" + imageDirectory + @"\P2Config.exe" + "\" cannot be started");
                 }
             }
             catch (Exception e)
