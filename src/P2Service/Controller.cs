@@ -558,7 +558,7 @@ namespace PortablePersonality.Service
                     {
                         if (m_dictAccountNames.TryGetValue(item, out clientslist))
                         {
-                            if (1 == clientslist.Count && (Client)clientslist[0] == client)
+                            if (1 == clientslist.Count && clientslist[0] == client)
                             {
                                 ProfileManager.Instance.RemoveAccountMemoryProfile(item);
                             }

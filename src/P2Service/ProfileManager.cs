@@ -523,7 +523,7 @@ namespace PortablePersonality.Service
 
             if (TryGetAccountProfileInfo(accountName, out localAccountProfileInfo))
             {
-                accountProfileInfo = (LocalProfileInfo)localAccountProfileInfo;
+                accountProfileInfo = localAccountProfileInfo;
             }
 
             return false;
@@ -535,7 +535,7 @@ namespace PortablePersonality.Service
 
             if (TryGetProviderProfileInfo(accountName, providerGuid, out localProviderProfileInfo))
             {
-                providerProfileInfo = (LocalProviderProfileInfo)localProviderProfileInfo;
+                providerProfileInfo = localProviderProfileInfo;
             }
 
             return false;

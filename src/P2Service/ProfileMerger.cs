@@ -118,7 +118,7 @@ namespace PortablePersonality.Service
             // the clean profile xml document as created from the dirty one.
             outCleanProfileXml = new XmlDocument();
             XmlDeclaration dec = outCleanProfileXml.CreateXmlDeclaration("1.0", Encoding.UTF8.WebName, null);
-            outCleanProfileXml.AppendChild((XmlNode)dec);
+            outCleanProfileXml.AppendChild(dec);
             XmlElement rootNode = outCleanProfileXml.CreateElement("pp");
             XmlNode rootChild = rootNode;
             // this will return the root list node with all its child nodes cleaned (an info directly under it as under any list)
